@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Numerics;
+using BigInteger = System.Numerics.BigInteger;
 using MELROVAN.Runtime;
 using MELROVAN.Core;
 using UnityEngine;
@@ -749,7 +749,7 @@ internal sealed class MarketWindow : IDisposable {
         // Deposit and withdraw selections are kept per item and per source (backpack or delivery);
         // changing either resets both amounts and rewrites the inputs, while the building currency
         // keeps its old selection.
-        if (state.ItemId != MarketCatalog.BuildingCurrencyId) {
+        if (state.ItemId != MarketCatalog.BuildingCoin) {
             bool newContext = _transferContextItem != state.ItemId ||
                 _transferContextDelivery != state.UseDelivery;
             _depositSelection.Refresh(depositMaximum, newContext);
@@ -834,7 +834,7 @@ internal sealed class MarketWindow : IDisposable {
         _positionsMode = false;
         _categoryOverride = null;
         _resourceSelectionMode = false;
-        if (itemId != MarketCatalog.BuildingCurrencyId) _exchangeMode = false;
+        if (itemId != MarketCatalog.BuildingCoin) _exchangeMode = false;
         _execute(MarketCommand.SelectMarket, itemId);
         _localError = "";
         _dirty = true;
@@ -1039,7 +1039,7 @@ internal sealed class MarketWindow : IDisposable {
         _categoryOverride = null;
         _resourceSelectionMode = false;
         SelectMarket(category == MarketCategory.Matrices ? 6001 :
-            MarketCatalog.BuildingCurrencyId);
+            MarketCatalog.BuildingCoin);
     }
     private void LeaveResourceSelection() {
         if (_lastState == null) return;

@@ -155,7 +155,7 @@ namespace MELROVAN.DeliveryBootstrap
         {
             LDBTool.PostAddDataAction -= Register;
             LDBTool.EditDataAction -= FinalizePrototype;
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 

@@ -1,0 +1,7 @@
+namespace MELROVAN.Core;
+
+public enum PositionSide
+{
+    Long,
+    Short
+}
