@@ -736,7 +736,7 @@ internal sealed class MarketWindow : IDisposable {
                 ? (state.DeliveryBound ? "平台可用 · " + state.DeliveryName :
                     "请在交付塔中设置该物品")
                 : "背包可用";
-            _sourceBackpack.GetComponentInChildren<Text>().text = state.ItemId == 1099 ? "沙土" : "背包";
+            _sourceBackpack.GetComponentInChildren<Text>(true).text = state.ItemId == 1099 ? "沙土" : "背包";
             _sourceDelivery.interactable = state.CanUseDelivery;
             _sourceBackpack.image.color = !state.UseDelivery ? new Color(.25f, .43f, .51f, 1f) : new Color(.14f, .24f, .29f, 1f);
             _sourceDelivery.image.color = state.UseDelivery ? new Color(.25f, .43f, .51f, 1f) : new Color(.14f, .24f, .29f, 1f);
