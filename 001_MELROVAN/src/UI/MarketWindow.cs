@@ -668,7 +668,7 @@ internal sealed class MarketWindow : IDisposable {
         _resourceSidebar.Root.gameObject.SetActive(selectableCategory);
         _chooseResources.gameObject.SetActive(selectableCategory);
         if (selectableCategory)
-            _chooseResources.GetComponentInChildren<Text>().text = "选择" +
+            _chooseResources.GetComponentInChildren<Text>(true).text = "选择" +
                 MarketCatalog.CategoryName(selectedCategory);
         if (selectableCategory) _resourceSidebar.Refresh(state, selectedCategory);
         _sidebarRoot.gameObject.SetActive(!_positionsMode);
