@@ -165,9 +165,9 @@ public static class World
     {
         Time.frameCount++;
         Time.unscaledTime += 1f / 60f;
-        if (GameMain.isRunning && !GameMain.isPaused) { GameMain.gameTick++; Time.time += 1f / 60f; }
-        foreach (var plugin in Plugins.ToArray()) plugin.GetComponent<BaseUnityPlugin>().Send("Update");
-        foreach (var plugin in Plugins.ToArray()) plugin.GetComponent<BaseUnityPlugin>().Send("LateUpdate");
+        if (GameMain.isRunning && !GameMain.isPaused) GameMain.gameTick++;
+        foreach (var plugin in Plugins.ToArray()) plugin.GetComponent<BaseUnityPlugin>().SendMessage("Update");
+        foreach (var plugin in Plugins.ToArray()) plugin.GetComponent<BaseUnityPlugin>().SendMessage("LateUpdate");
         Input.keysDown.Clear();
         VFInput.escapeUsed = false;
     }

@@ -267,14 +267,13 @@ public struct EntityData
 public class PlanetFactory
 {
     public int planetId;
-    public PlanetData planet;
     public EntityData[] entityPool = new EntityData[8];
     public int entityCursor = 1;
     public PlanetTransport transport;
 
     public PlanetFactory(PlanetData planet)
     {
-        this.planet = planet; planetId = planet.id; planet.factory = this;
+        planetId = planet.id; planet.factory = this;
         transport = new PlanetTransport(this);
     }
 

@@ -100,7 +100,6 @@ namespace UnityEngine.UI
         private readonly List<Color32> _colors = new List<Color32>();
         private readonly List<int> _indices = new List<int>();
         public int currentVertCount { get { return _positions.Count; } }
-        public int currentIndexCount { get { return _indices.Count; } }
         public void Clear() { _positions.Clear(); _colors.Clear(); _indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { _positions.Add(position); _colors.Add(color); }
         public void AddTriangle(int idx0, int idx1, int idx2) { _indices.Add(idx0); _indices.Add(idx1); _indices.Add(idx2); }
@@ -112,16 +111,7 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
         public RectTransform rectTransform { get { return (RectTransform)transform; } }
-        /// <summary>
-        /// The mesh the last OnPopulateMesh filled.
-        /// </summary>
-        public VertexHelper mesh { get; private set; }
-        public void SetVerticesDirty()
-        {
-            var helper = new VertexHelper();
-            OnPopulateMesh(helper);
-            mesh = helper;
-        }
+        public void SetVerticesDirty() { OnPopulateMesh(new VertexHelper()); }
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
     }
 

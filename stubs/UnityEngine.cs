@@ -19,7 +19,7 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, F8 = 289 }
+    public enum KeyCode { None = 0, Escape = 27, F8 = 289 }
 
     public class Object
     {
@@ -51,11 +51,9 @@ namespace UnityEngine
         private bool _activeSelf = true;
         public int layer { get; set; }
         public Transform transform { get; }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return _activeSelf; } }
         public bool activeInHierarchy { get { return _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -79,7 +77,6 @@ namespace UnityEngine
         public T GetComponent<T>() { return components.OfType<T>().FirstOrDefault(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -133,7 +130,7 @@ namespace UnityEngine
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyTree();
             foreach (Component component in components.ToArray())
             {
-                if (component is Behaviour behaviour && behaviour.awoken) behaviour.Send("OnDestroy");
+                if (component is Behaviour behaviour && behaviour.awoken) behaviour.SendMessage("OnDestroy");
                 component.destroyed = true;
             }
             destroyed = true;
@@ -156,7 +153,7 @@ namespace UnityEngine
             if (this is Behaviour behaviour)
             {
                 behaviour.Activate(false);
-                if (behaviour.awoken) behaviour.Send("OnDestroy");
+                if (behaviour.awoken) behaviour.SendMessage("OnDestroy");
             }
             _gameObject.components.Remove(this);
             destroyed = true;
@@ -179,17 +176,17 @@ namespace UnityEngine
         /// </summary>
         internal void Activate(bool active)
         {
-            if (active && !awoken) { awoken = true; Send("Awake"); }
+            if (active && !awoken) { awoken = true; SendMessage("Awake"); }
             active &= _enabled;
             if (active == running) return;
             running = active;
-            Send(active ? "OnEnable" : "OnDisable");
+            SendMessage(active ? "OnEnable" : "OnDisable");
         }
 
         /// <summary>
         /// Calls the engine message of that name, private or not, as the engine does.
         /// </summary>
-        public void Send(string message)
+        public void SendMessage(string message)
         {
             for (Type type = GetType(); type != null && type != typeof(Behaviour); type = type.BaseType)
             {
@@ -209,10 +206,9 @@ namespace UnityEngine
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get { return parentTransform; } set { SetParent(value); } }
+        public Transform parent { get { return parentTransform; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
-        public void SetParent(Transform parent) { SetParent(parent, true); }
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             bool before = gameObject.activeInHierarchy;
@@ -343,7 +339,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y) : this(x, y, 0f) { }
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
     }
@@ -367,7 +362,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
-        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
         public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
         public static implicit operator Color32(Color c)
         {
@@ -427,7 +421,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; set; }
-        public static float time { get; set; }
         public static int frameCount { get; set; }
     }
 
@@ -477,10 +470,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 }
