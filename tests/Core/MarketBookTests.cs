@@ -145,7 +145,7 @@ public class MarketBookTests
 
     private static IEnumerable<MarginMarket> Catalog() => MarketCatalog.ItemIds.Select(id => new MarginMarket(id)).ToArray();
 
-    /// <summary>Versions from 3 write an enable byte per market, version 4 the introduction flag.</summary>
+    // From version 3 each market has an enable byte; version 4 ends with the introduction flag.
     private static byte[] BookSave(int version, int count, IEnumerable<MarginMarket> markets, int disabled = 0) => Save(w =>
     {
         w.Write(0x4658424B); w.Write(version); w.Write(count);
