@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using MELROVAN.Core;
 using MELROVAN.Persistence;
@@ -49,10 +50,9 @@ internal sealed class MarketController
             BuildingCoinBalance = _session.GetMarket(MarketCatalog.BuildingCoin).State.Balance,
             MarketEnabled = _session.IsMarketEnabled(_itemId), ResourcesEditable = Ready(research)
         };
-        state.ExchangeOffers = BuildingExchangeCatalog.GetOffers().Where(offer => offer.Tier == _exchangeTier).ToArray();
+        state.ExchangeOffers = TierOffers();
         foreach (var offer in state.ExchangeOffers) state.ExchangeInventory[offer.ItemId] = PlayerInventory.Count(offer.ItemId);
-        state.ExchangeItemId = state.ExchangeOffers.Any(offer => offer.ItemId == _exchangeItemId) ? _exchangeItemId
-            : state.ExchangeOffers.Select(offer => offer.ItemId).FirstOrDefault();
+        state.ExchangeItemId = ExchangeItemId(state.ExchangeOffers);
         state.ExchangeBackpackQuantity = PlayerInventory.Count(state.ExchangeItemId);
 
         var market = _session.FindMarket(_itemId);
@@ -148,8 +148,7 @@ internal sealed class MarketController
             case MarketCommand.BuyBuilding:
             case MarketCommand.SellBuilding:
             {
-                var offer = BuildingExchangeCatalog.Find(_exchangeItemId > 0 ? _exchangeItemId
-                    : BuildingExchangeCatalog.GetOffers().Where(candidate => candidate.Tier == _exchangeTier).Select(candidate => candidate.ItemId).FirstOrDefault());
+                var offer = BuildingExchangeCatalog.Find(ExchangeItemId(TierOffers()));
                 research.RequireExchange(offer.Tier);
                 var wallet = _session.GetMarket(MarketCatalog.BuildingCoin);
                 _message = command == MarketCommand.BuyBuilding
@@ -160,6 +159,14 @@ internal sealed class MarketController
         }
         _session.PreserveForReload();
     }
+
+    private ExchangeOffer[] TierOffers() => BuildingExchangeCatalog.GetOffers().Where(offer => offer.Tier == _exchangeTier).ToArray();
+
+    /// <summary>
+    /// The chosen exchange item, or the tier's first offer when none of the tier is chosen.
+    /// </summary>
+    private int ExchangeItemId(IReadOnlyList<ExchangeOffer> offers) =>
+        offers.Any(offer => offer.ItemId == _exchangeItemId) ? _exchangeItemId : offers.Select(offer => offer.ItemId).FirstOrDefault();
 
     private MarketOption Option(int itemId) => Option(itemId, MarketCatalog.Name(itemId), LDB.items?.Select(itemId)?.iconSprite);
 
