@@ -36,7 +36,6 @@ namespace BepInEx.Logging
         private readonly string _source;
         public ManualLogSource(string sourceName) { _source = sourceName; }
         public void LogInfo(object data) { Console.WriteLine("[Info:" + _source + "] " + data); }
-        public void LogWarning(object data) { Console.WriteLine("[Warning:" + _source + "] " + data); }
         public void LogError(object data) { Console.WriteLine("[Error:" + _source + "] " + data); }
     }
 }

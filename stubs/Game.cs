@@ -17,7 +17,6 @@ public enum ESandSource { Unknown }
 
 public struct IDCNTINC
 {
-    public int id, count, inc;
 }
 
 public class Proto
@@ -95,11 +94,11 @@ public class RecipeProto : Proto
     public string Description, description, IconPath;
     public ERecipeType Type;
     public bool Handcraft, Explicit;
-    public int TimeSpend, GridIndex, index;
+    public int TimeSpend, GridIndex;
     public int[] Items, ItemCounts, Results, ResultCounts;
     public TechProto preTech;
 
-    public void Preload(int _index) { index = _index; }
+    public void Preload(int _index) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshTranslation()

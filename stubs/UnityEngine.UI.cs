@@ -87,8 +87,7 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Camera pressEventCamera { get; set; }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
+        public void Use() { }
     }
 }
 

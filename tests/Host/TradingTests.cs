@@ -88,7 +88,7 @@ public sealed class TradingTests : HostTest
         FundCopper(400);
         World.Click("long");
         string quote = Quote();
-        Assert.Contains("做多", Screen);
+        Assert.Contains("做多</color>  5×", Screen);
         World.Frames(600);
         Assert.NotEqual(quote, Quote());
         World.Click("close-position");

@@ -93,8 +93,6 @@ namespace MELROVAN.UI
         /// <summary>
         /// Images start with raycasts off; only controls that must catch input turn them on again.
         /// </summary>
-        internal Image Image(string name, Transform parent, float x, float y, float width, float height) { return Image(name, parent, x, y, width, height, Color.white); }
-
         internal Image Image(string name, Transform parent, float x, float y, float width, float height, Color color)
         {
             var obj = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
@@ -103,6 +101,11 @@ namespace MELROVAN.UI
             image.color = color;
             image.raycastTarget = false;
             return image;
+        }
+
+        internal Image Image(string name, Transform parent, float x, float y, float width, float height)
+        {
+            return Image(name, parent, x, y, width, height, Color.white);
         }
 
         // 可裁剪/可滚动的内容容器。
