@@ -38,7 +38,7 @@ internal sealed class MarketController
         var state = new MarketSnapshot
         {
             Ready = Ready(research), Status = Status(research), PersistenceStatus = _session.Status,
-            ItemId = _itemId, ItemName = MarketCatalog.Name(_itemId), ItemIcon = LDB.items?.Select(_itemId)?.iconSprite,
+            ItemId = _itemId, ItemName = MarketCatalog.Name(_itemId), ItemIcon = Icon(_itemId),
             BackpackQuantity = PlayerInventory.Count(_itemId),
             TransferAvailable = useDelivery ? _delivery.Available(_itemId).Count : PlayerInventory.Available(_itemId),
             CanUseDelivery = canUseDelivery, UseDelivery = useDelivery,
@@ -71,7 +71,7 @@ internal sealed class MarketController
         state.CurrentTick = account.LastGameTick;
         if (position != null)
         {
-            state.PositionDirection = position.Side == PositionSide.Long ? "做多" : "做空";
+            state.PositionDirection = Direction(position.Side);
             state.PositionLeverage = position.Leverage; state.EntryPrice = position.EntryPrice;
             state.PositionMargin = position.Margin; state.PositionOpenTick = position.OpenTick;
             state.LiquidationPrice = market.LiquidationPrice;
@@ -89,8 +89,8 @@ internal sealed class MarketController
             Positions = _session.Markets.Where(market => market.Position != null).Select(market => new PositionSnapshot
             {
                 ItemId = market.State.ItemId, Name = MarketCatalog.Name(market.State.ItemId),
-                Direction = market.Position.Side == PositionSide.Long ? "做多" : "做空",
-                Icon = LDB.items?.Select(market.State.ItemId)?.iconSprite, Leverage = market.Position.Leverage,
+                Direction = Direction(market.Position.Side),
+                Icon = Icon(market.State.ItemId), Leverage = market.Position.Leverage,
                 Margin = market.Position.Margin, EntryPrice = market.Position.EntryPrice, CurrentPrice = market.MidPrice,
                 LiquidationPrice = market.LiquidationPrice, UnrealizedPnL = market.UnrealizedPnL,
                 OpenTick = market.Position.OpenTick, CurrentTick = market.State.LastGameTick
@@ -168,7 +168,11 @@ internal sealed class MarketController
     private int ExchangeItemId(IReadOnlyList<ExchangeOffer> offers) =>
         offers.Any(offer => offer.ItemId == _exchangeItemId) ? _exchangeItemId : offers.Select(offer => offer.ItemId).FirstOrDefault();
 
-    private MarketOption Option(int itemId) => Option(itemId, MarketCatalog.Name(itemId), LDB.items?.Select(itemId)?.iconSprite);
+    private static UnityEngine.Sprite Icon(int itemId) => LDB.items?.Select(itemId)?.iconSprite;
+
+    private static string Direction(PositionSide side) => side == PositionSide.Long ? "做多" : "做空";
+
+    private MarketOption Option(int itemId) => Option(itemId, MarketCatalog.Name(itemId), Icon(itemId));
 
     private MarketOption Option(int itemId, string name, UnityEngine.Sprite icon) => new MarketOption
     {
