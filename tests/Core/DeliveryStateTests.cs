@@ -68,11 +68,19 @@ public class DeliveryStateTests
         var gone = Platform(1, 5);
         var live = Platform(2, 5);
         state.Assign(gone, 0, 1002);
+        state.Assign(gone, 1, 1003);
         gone.Orphaned = true;
 
         Assert.Null(state.FindBinding(1002));
         Assert.True(state.CanAssign(live, 0, 1002));
         Assert.False(state.CanAssign(gone, 1, 1003)); // an orphaned platform takes no new items
+
+        // The item moves to the live platform; releasing the orphan clears its own bindings only.
+        state.Assign(live, 0, 1002);
+        state.Release(gone);
+        Assert.Same(live, state.FindBinding(1002)!.Platform);
+        gone.Orphaned = false;
+        Assert.Null(state.FindBinding(1003));
     }
 
     [Fact]

@@ -75,12 +75,13 @@ namespace MELROVAN.Core
         }
 
         /// <summary>
-        /// Item 0 clears a slot and the warper id may repeat, so both skip the uniqueness check;
-        /// any other item passes only if unbound or already bound to this same slot.
+        /// Item 0 clears a slot, on an orphaned platform too, and the warper id may repeat, so both
+        /// skip the uniqueness check; any other item passes only if unbound or already bound to this
+        /// same slot.
         /// </summary>
         public bool CanAssign(DeliveryPlatform platform, int slot, int itemId)
         {
-            if (platform == null || platform.Orphaned || !DeliveryBuildings.IsTower(platform.ProtoId) ||
+            if (platform == null || (platform.Orphaned && itemId != 0) || !DeliveryBuildings.IsTower(platform.ProtoId) ||
                 slot < 0 || slot >= SlotCount || itemId < 0 ||
                 itemId >= ItemIdLimit)
                 return false;
@@ -125,7 +126,13 @@ namespace MELROVAN.Core
                 });
             }
             else
-                _items.Add(itemId, binding);
+            {
+                // A stale binding of this item on an orphaned platform gives up its slot entry too.
+                DeliveryBinding stale;
+                if (_items.TryGetValue(itemId, out stale))
+                    _slots.Remove(stale.Platform.Token + ":" + stale.Slot.ToString());
+                _items[itemId] = binding;
+            }
         }
 
         public void ResetBindings()

@@ -93,7 +93,9 @@ namespace MELROVAN.Persistence {
             PreserveForReload();
         }
         internal bool ClosePosition(int itemId) {
-            return _book.CloseMarket(itemId);
+            if (!CanTrade || !_book.CloseMarket(itemId)) return false;
+            PreserveForReload();
+            return true;
         }
         internal bool AcknowledgeIntroduction() {
             if (!CanAccessDelivery || !_book.AcknowledgeIntroduction()) return false;
@@ -101,7 +103,10 @@ namespace MELROVAN.Persistence {
             return true;
         }
         internal int CloseAllPositions() {
-            return _book.CloseAll();
+            if (!CanTrade) return 0;
+            int closed = _book.CloseAll();
+            PreserveForReload();
+            return closed;
         }
         // Display remains independent of game time. Only confirmed interactive play
         // may change money or advance MELROVAN's game-tick market clock.

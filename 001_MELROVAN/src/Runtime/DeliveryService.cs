@@ -339,10 +339,10 @@ internal sealed class DeliveryService
 
     private void Sync(DeliveryPlatform platform,PlanetFactory factory)
     {
+      EntityData entity=factory.entityPool[platform.EntityId];
+      if(entity.stationId<=0)return;
       lock(SyncRoot(platform,factory))
       {
-        EntityData entity=factory.entityPool[platform.EntityId];
-        if(entity.stationId<=0)return;
         StationComponent station=factory.transport.stationPool[entity.stationId];
         lock(station.storage)
         {
