@@ -1,5 +1,3 @@
-using UnityEngine.UI;
-
 namespace MELROVAN.Core {
     /// <summary>
     /// An immutable record that pairs an achievement id with its display name and description.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MELROVAN.Core;
-using UnityEngine;
 
 namespace MELROVAN.Persistence {
     // Owns the in-memory account. Ordinary Dyson Sphere saves and new games do

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
 using MELROVAN.Core;
-using MELROVAN.UI;
 using HarmonyLib;
 using Object = UnityEngine.Object;
 

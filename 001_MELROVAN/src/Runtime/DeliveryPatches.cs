@@ -1,9 +1,6 @@
-using System;
 using System.Numerics;
 using MELROVAN.Core;
-using MELROVAN.UI;
 using HarmonyLib;
-using Object = UnityEngine.Object;
 
 namespace MELROVAN.Runtime;
 

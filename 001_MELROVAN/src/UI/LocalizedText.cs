@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 using MELROVAN.Core;
 
-using UnityEngine;
-
 using UnityEngine.UI;
 
 namespace MELROVAN.UI;

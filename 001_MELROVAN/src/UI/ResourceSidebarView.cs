@@ -4,7 +4,6 @@ using MELROVAN.Core;
 using MELROVAN.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace MELROVAN.UI;
 
