@@ -222,7 +222,7 @@ public sealed class AchievementTracker
             if (market.Position != null)
             {
                 State.Award(AchievementId.NewTrader);
-                if (market.State.ItemId == 99000001) State.Award(AchievementId.CoinTrader);
+                if (market.State.ItemId == MarketCatalog.BuildingCoin) State.Award(AchievementId.CoinTrader);
             }
             if (market.State.RealizedPnL > 0)
             {
@@ -247,7 +247,7 @@ public sealed class AchievementTracker
         if (kind == AchievementEvent.Opened)
         {
             State.Award(AchievementId.NewTrader);
-            if (item == 99000001) State.Award(AchievementId.CoinTrader);
+            if (item == MarketCatalog.BuildingCoin) State.Award(AchievementId.CoinTrader);
             if (first == 100)
             {
                 if (market.Position!.Leverage == 100)
@@ -315,7 +315,7 @@ public sealed class AchievementTracker
         }
         // Any withdrawal disqualifies the market from the round-trip achievement for good.
         if (state.TotalWithdrawn > 0) State.DoubledMarkets.Remove(state.ItemId);
-        if (state.ItemId == 99000001)
+        if (state.ItemId == MarketCatalog.BuildingCoin)
         {
             ObserveCoinEquity(market);
             if (state.RealizedPnL >= 1_000_000_000m) State.Award(AchievementId.BuildingFreedom);
@@ -335,7 +335,7 @@ public sealed class AchievementTracker
                 AccountPerformance.HeldCandles(position.OpenTick, market.State.LastGameTick) > 1000)
                 State.Award(AchievementId.PatientCapital);
         }
-        if (market.State.ItemId == 99000001) ObserveCoinEquity(market);
+        if (market.State.ItemId == MarketCatalog.BuildingCoin) ObserveCoinEquity(market);
     }
 
     private void ObserveCoinEquity(MarginMarket market)

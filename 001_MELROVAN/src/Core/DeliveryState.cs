@@ -295,15 +295,13 @@ namespace MELROVAN.Core
 
     public static class DeliveryTransfers
     {
-        private const int BuildingOptionItemId = 99000001;
-
         /// <summary>
         /// Only unsprayed items are accepted: any Inc on the platform blocks the deposit rather
         /// than being dropped.
         /// </summary>
         public static int Deposit(MarginMarket market, IDeliveryInventory inventory, int requested)
         {
-            if (requested <= 0 || market.State.ItemId == BuildingOptionItemId)
+            if (requested <= 0 || market.State.ItemId == MarketCatalog.BuildingCoin)
                 throw new InvalidOperationException("存入数量或物品无效。");
             var available = inventory.Read(market.State.ItemId);
             if (available.Count < requested) throw new InvalidOperationException("平台可用物品不足。");
@@ -324,7 +322,7 @@ namespace MELROVAN.Core
 
         public static int Withdraw(MarginMarket market, IDeliveryInventory inventory, int requested)
         {
-            if (requested <= 0 || market.State.ItemId == BuildingOptionItemId ||
+            if (requested <= 0 || market.State.ItemId == MarketCatalog.BuildingCoin ||
                 market.State.Balance < requested)
                 throw new InvalidOperationException("可用余额或提取数量无效。");
             if (checked(market.State.TotalWithdrawn + requested) < 0L) throw new OverflowException();

@@ -35,12 +35,13 @@ public sealed class MarketBook
     private decimal _feeRate = TradeResearch.TradingFee(0);
 
     /// <summary>
-    /// Every catalog market is created. Only 99000001 is enabled unless enableAllMarkets is set.
+    /// Every catalog market is created. Only the building coin market is enabled unless
+    /// enableAllMarkets is set.
     /// </summary>
     public MarketBook(bool enableAllMarkets = false)
     {
         foreach (int id in MarketCatalog.ItemIds)
-            Add(Create(id), enableAllMarkets || id == 99000001);
+            Add(Create(id), enableAllMarkets || id == MarketCatalog.BuildingCoin);
         Markets = _markets.AsReadOnly();
         RunningMarkets = _running.AsReadOnly();
     }
@@ -237,8 +238,9 @@ public sealed class MarketBook
                 if (intro > 1) throw new InvalidDataException("交易介绍状态无效。");
                 imported2.IntroductionSeen = intro == 1;
             }
-            // The book rate is taken from market 99000001, which every import path contains.
-            imported2._feeRate = imported2.Get(99000001).FeeRate;
+            // The book rate is taken from the building coin market, which every import path
+            // contains.
+            imported2._feeRate = imported2.Get(MarketCatalog.BuildingCoin).FeeRate;
             return imported2;
         }
         catch (InvalidDataException) { throw; }

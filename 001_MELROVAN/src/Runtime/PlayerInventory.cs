@@ -27,7 +27,7 @@ namespace MELROVAN.Runtime {
         public static string Deposit(Core.MarginMarket market, int requested) {
             // The building currency account is only fed through building exchange, never from
             // inventory.
-            if (market.State.ItemId == 99000001)
+            if (market.State.ItemId == Core.MarketCatalog.BuildingCoin)
                 throw new InvalidOperationException("请在建筑兑换中获取建筑币。");
             if (market.State.ItemId == SandItemId) return TransferSand(market, requested, true);
             ValidateQuantity(requested);
@@ -52,7 +52,7 @@ namespace MELROVAN.Runtime {
             return "已存入 " + removed + " " + market.Unit + "。";
         }
         public static string Withdraw(Core.MarginMarket market, int requested) {
-            if (market.State.ItemId == 99000001)
+            if (market.State.ItemId == Core.MarketCatalog.BuildingCoin)
                 throw new InvalidOperationException("请在建筑兑换中使用建筑币。");
             if (market.State.ItemId == SandItemId) return TransferSand(market, requested, false);
             ValidateQuantity(requested);
@@ -144,7 +144,7 @@ namespace MELROVAN.Runtime {
             return "已" + (deposit ? "存入 " : "提取 ") + moved.ToString("N0") + " 沙土。";
         }
         private static void RequireCurrency(Core.MarginMarket wallet) {
-            if (wallet == null || wallet.State.ItemId != 99000001)
+            if (wallet == null || wallet.State.ItemId != Core.MarketCatalog.BuildingCoin)
                 throw new InvalidOperationException("兑换须使用建筑币账户。");
         }
         private static void ValidateQuantity(int quantity) {

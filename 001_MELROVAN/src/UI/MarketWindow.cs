@@ -189,7 +189,7 @@ internal sealed class MarketWindow : IDisposable {
         _achievementsMode = false;
         if (_disposed || _modal != null) return;
         _positionsMode = _resourceSelectionMode = false; _categoryOverride = null;
-        _exchangeMode = true; _execute(MarketCommand.SelectMarket, 99000001);
+        _exchangeMode = true; _execute(MarketCommand.SelectMarket, MarketCatalog.BuildingCoin);
         ClearInputSelection();
         if (!IsOpen) Toggle(); else { _dirty = true; Refresh(); }
     }

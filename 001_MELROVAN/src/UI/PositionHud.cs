@@ -167,8 +167,8 @@ namespace MELROVAN.UI
                 row.Icon.sprite = position.Icon;
                 row.Icon.enabled = position.Icon != null;
                 // Without an icon, the marker shows the first character of the name; this needs
-                // Name to be non-empty. The id 99000001 is given a fixed character.
-                row.Marker.text = position.ItemId == 99000001 ? "币" : position.Name.Substring(0, 1);
+                // Name to be non-empty. The building coin is given a fixed character.
+                row.Marker.text = position.ItemId == MarketCatalog.BuildingCoin ? "币" : position.Name.Substring(0, 1);
                 row.Marker.gameObject.SetActive(position.Icon == null);
                 row.PnL.text = FormatPnl(position.UnrealizedPnL);
                 row.PnL.color = position.UnrealizedPnL > 0 ? MarketCandleGraphic.Rising : position.UnrealizedPnL < 0 ? MarketCandleGraphic.Falling : new Color(.6f, .72f, .78f, 1);
