@@ -47,9 +47,9 @@ public sealed class MarketBook
     }
     private MarginMarket Create(int id)
     {
-        // Item 1002 keeps the bare seed, and other ids mix the id into it. A zero result is mapped
+        // Copper keeps the bare seed, and other ids mix the id into it. A zero result is mapped
         // to 1 because the market constructor rejects a zero seed.
-        uint seed = id == 1002 ? 0x9E3779B9u : 0x9E3779B9u ^ ((uint)id * 0x85EBCA6Bu);
+        uint seed = id == MarketCatalog.Copper ? 0x9E3779B9u : 0x9E3779B9u ^ ((uint)id * 0x85EBCA6Bu);
         return new MarginMarket(id, _feeRate, seed == 0 ? 1u : seed);
     }
     /// <summary>
@@ -182,12 +182,12 @@ public sealed class MarketBook
             long start = reader.BaseStream.Position;
             int magic = reader.ReadInt32();
             // These are the magics of a bare single-market save. The whole save is read as one
-            // 1002 account inside a fully enabled book.
+            // copper account inside a fully enabled book.
             if (magic == 0x46584D47 || magic == 0x4658534D)
             {
                 reader.BaseStream.Position = start;
                 var legacy = MarginMarket.Import(reader);
-                if (legacy.State.ItemId != 1002) throw new InvalidDataException("旧账户物品无效。");
+                if (legacy.State.ItemId != MarketCatalog.Copper) throw new InvalidDataException("旧账户物品无效。");
                 var imported = new MarketBook(true);
                 imported.ReplaceLegacy(legacy);
                 return imported;
@@ -211,9 +211,10 @@ public sealed class MarketBook
                 bool basic = false;
                 foreach (int id in MarketCatalog.ItemIds) if (id == itemId) { basic = true; break; }
                 // Each id must be known and unique. Versions below 3 may only hold catalog ids,
-                // and version 1 only holds 1002, 1115 and 6001.
+                // and version 1 only holds copper, plastic and the first matrix.
                 if (!MarketCatalog.Contains(itemId) || !seen.Add(itemId)
-                    || (version < 3 && !basic) || (version == 1 && itemId != 1002 && itemId != 1115 && itemId != 6001))
+                    || (version < 3 && !basic) || (version == 1 && itemId != MarketCatalog.Copper
+                        && itemId != MarketCatalog.Plastic && itemId != MarketCatalog.Matrix))
                     throw new InvalidDataException("市场物品重复或未知。");
                 bool enabled = true;
                 if (version >= 3)

@@ -9,9 +9,9 @@ namespace MELROVAN.Core {
     public const int Matrix = 6001;
     public const int BuildingCoin = 99000001;
     /// <summary>
-    /// The matrices 6003 to 6006 are listed by value because only 6001 has a named constant.
+    /// The matrices 6002 to 6006 are listed by value because only 6001 has a named constant.
     /// </summary>
-    private static readonly int[] Items = { Copper, Plastic, 6001, 6002, 6003, 6004, 6005, 6006, BuildingCoin };
+    private static readonly int[] Items = { Copper, Plastic, Matrix, 6002, 6003, 6004, 6005, 6006, BuildingCoin };
     public static IReadOnlyList<int> ItemIds { get; } = Array.AsReadOnly(Items);
     private static readonly Dictionary<int, string> ResourceNames = new Dictionary<int, string>();
     private static readonly Dictionary<int, MarketCategory> ResourceCategories = new Dictionary<int, MarketCategory>();
@@ -77,7 +77,7 @@ namespace MELROVAN.Core {
     public static string Name(int id) { string registered; if(ResourceNames.TryGetValue(id, out registered)) return registered; switch(id) {
       case Copper: return "铜矿";
       case Plastic: return "塑料";
-      case 6001: return "电磁矩阵";
+      case Matrix: return "电磁矩阵";
       case 6002: return "能量矩阵";
       case 6003: return "结构矩阵";
       case 6004: return "信息矩阵";

@@ -69,7 +69,7 @@ namespace MELROVAN.Persistence {
             _achievementTracker = new AchievementTracker(_book, Achievements);
         }
 
-        internal MarginMarket Market { get { return _book.Get(1002); } }
+        internal MarginMarket Market { get { return _book.Get(MarketCatalog.Copper); } }
         internal IReadOnlyList<MarginMarket> Markets {
             get { return _book.Markets; }
         }

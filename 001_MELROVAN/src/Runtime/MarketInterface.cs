@@ -44,9 +44,9 @@ internal sealed class MarketSnapshot
 {
   public bool Ready;public string Status="";
   /// <summary>
-  /// Defaults show item 1002 with five-times leverage before the first real snapshot is filled in.
+  /// Defaults show copper with five-times leverage before the first real snapshot is filled in.
   /// </summary>
-  public int ItemId=1002;public string ItemName="铜矿";
+  public int ItemId=MarketCatalog.Copper;public string ItemName="铜矿";
   public Sprite ItemIcon;public int BackpackQuantity;public BigInteger TransferAvailable;
   public bool CanUseDelivery=true;public bool UseDelivery;
   public bool DeliveryBound;public string DeliveryName;

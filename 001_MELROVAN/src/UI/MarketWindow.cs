@@ -1038,7 +1038,7 @@ internal sealed class MarketWindow : IDisposable {
         }
         _categoryOverride = null;
         _resourceSelectionMode = false;
-        SelectMarket(category == MarketCategory.Matrices ? 6001 :
+        SelectMarket(category == MarketCategory.Matrices ? MarketCatalog.Matrix :
             MarketCatalog.BuildingCoin);
     }
     private void LeaveResourceSelection() {
