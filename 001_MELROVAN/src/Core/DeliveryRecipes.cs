@@ -11,7 +11,7 @@ public sealed class DeliveryRecipeDefinition
     /// <summary>
     /// The planetary platform takes 4 inputs and every other recipe 5.
     /// </summary>
-    public int InputCount => ItemId == 11702 ? 4 : 5;
+    public int InputCount => ItemId == DeliveryBuildings.Planetary ? 4 : 5;
     public int TimeSpend => 3600;
     public bool Handcraft => false;
 

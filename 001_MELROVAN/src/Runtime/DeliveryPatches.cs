@@ -81,15 +81,15 @@ internal static class DeliveryStationPickerPatch
             itemProto.ID) return false;
         var transport = __instance.stationWindow.factory.transport;
         // Requested maximum, which PrepareStationSlot may adjust before it is applied.
-        var count = 1000000;
+        var count = DeliveryBuildings.NativeBuffer;
         if (!service.PrepareStationSlot(transport, __instance.station.id,
             __instance.index, itemProto.ID, ref count)) return false;
-        // Local logic is always Supply; remote logic is Supply only for platform proto 11703,
+        // Local logic is always Supply; remote logic is Supply only for the interstellar platform,
         // otherwise None.
         transport.SetStationStorage(__instance.station.id, __instance.index,
             itemProto.ID, count,
             ELogisticStorage.Supply,
-            platform.ProtoId == 11703
+            platform.ProtoId == DeliveryBuildings.Interstellar
                 ? ELogisticStorage.Supply : ELogisticStorage.None,
             GameMain.mainPlayer);
         return false;

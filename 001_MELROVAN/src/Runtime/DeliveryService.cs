@@ -25,7 +25,7 @@ internal sealed class DeliveryService
         // Both the item and recipe tables must be loaded and must still own the two delivery
         // prototypes; until then every entry point reports not ready.
         if(LDB.items==null||LDB.recipes==null)return false;
-        for(int id=11702;id<=11703;id++)
+        for(int id=DeliveryBuildings.Planetary;id<=DeliveryBuildings.Interstellar;id++)
           if(!PrototypeOwnership.Owns("item",id,LDB.items.Select(id))
             ||!PrototypeOwnership.Owns("recipe",id,LDB.recipes.Select(id)))
             return false;
@@ -66,7 +66,7 @@ internal sealed class DeliveryService
       }
       // The delivery recipe follows its base item: once the base item is unlocked, the recipe is
       // unlocked too.
-      for(int id=11702;id<=11703;id++)
+      for(int id=DeliveryBuildings.Planetary;id<=DeliveryBuildings.Interstellar;id++)
         if(GameMain.history.ItemUnlocked(DeliveryBuildings.BaseItem(id))&&!GameMain.history.RecipeUnlocked(id))
           GameMain.history.UnlockRecipe(id);
       // Orphaned platforms are kept while they still hold reserve stock, so items from a removed
@@ -107,9 +107,9 @@ internal sealed class DeliveryService
       StationComponent station=transport.stationPool[stationId];
       if(!Find(station,out DeliveryPlatform platform))return true;
       if(index<0||index>=station.storage.Length)return false;
-      // A bound slot's capacity is always raised to 1000000, even while bindings are being
-      // rebuilt.
-      maximum=1000000;
+      // A bound slot's capacity is always raised to the native buffer, even while bindings are
+      // being rebuilt.
+      maximum=DeliveryBuildings.NativeBuffer;
       if(_rebuilding)return true;
       // An item may be bound to only one slot across all delivery towers.
       if(!State.CanAssign(platform,index,itemId))
@@ -186,7 +186,7 @@ internal sealed class DeliveryService
                 if(State.CanAssign(platform,index,identifier))State.Assign(platform,index,identifier);
                 else if(station.storage[index].count==0)
                   factory.transport.SetStationStorage(station.id,index,0,
-                    1000000,ELogisticStorage.None,ELogisticStorage.None,GameMain.mainPlayer);
+                    DeliveryBuildings.NativeBuffer,ELogisticStorage.None,ELogisticStorage.None,GameMain.mainPlayer);
                 else{station.storage[index].max=0;
                   station.storage[index].localLogic=station.storage[index].remoteLogic=ELogisticStorage.None;}
               }
@@ -215,8 +215,8 @@ internal sealed class DeliveryService
 
     internal bool SlotBound(DeliveryPlatform platform,int slot,int itemId)
     {
-      // Item 1210 passes as bound in every slot.
-      if(itemId==1210)return true;
+      // Warpers pass as bound in every slot.
+      if(itemId==DeliveryBuildings.Warper)return true;
       DeliveryBinding binding=State.FindBinding(itemId);
       return binding!=null&&ReferenceEquals(binding.Platform,platform)&&binding.Slot==slot;
     }
@@ -322,7 +322,7 @@ internal sealed class DeliveryService
       StationComponent[] stations=factory.transport.stationPool;
       return entity.stationId>0&&entity.stationId<stations.Length&&stations[entity.stationId]!=null
         &&stations[entity.stationId].id==entity.stationId&&stations[entity.stationId].entityId==entity.id
-        &&(platform.ProtoId!=11702
+        &&(platform.ProtoId!=DeliveryBuildings.Planetary
           ?stations[entity.stationId].planetId==platform.PlanetId
           :(stations[entity.stationId].planetId==0||stations[entity.stationId].planetId==platform.PlanetId));
     }
@@ -349,10 +349,10 @@ internal sealed class DeliveryService
           for(int i=0;i<station.storage.Length;i++)
           {
             int itemId=station.storage[i].itemId;
-            // Empty slots and slots bound to this platform get capacity 1000000; any other slot
-            // gets capacity 0.
+            // Empty slots and slots bound to this platform get the native buffer as capacity; any
+            // other slot gets capacity 0.
             bool local=itemId<=0||SlotBound(platform,i,itemId);
-            station.storage[i].max=local?1000000:0;
+            station.storage[i].max=local?DeliveryBuildings.NativeBuffer:0;
             if(itemId>0&&local)
               Balance(platform.Stock(itemId),ref station.storage[i].count,ref station.storage[i].inc);
           }
@@ -367,18 +367,18 @@ internal sealed class DeliveryService
     /// </summary>
     private static void Balance(DeliveryStock reserve,ref int count,ref int inc)
     {
-      if(count>250000)
+      if(count>DeliveryBuildings.BufferTarget)
       {
-        int moved=count-250000;
+        int moved=count-DeliveryBuildings.BufferTarget;
         // The long cast keeps inc*moved from overflowing int.
         int movedInc=(int)((long)inc*moved/count);
         reserve.Add(moved,movedInc);
         count-=moved;inc-=movedInc;
       }
-      else if(count<250000&&reserve.Count>0)
+      else if(count<DeliveryBuildings.BufferTarget&&reserve.Count>0)
       {
         int added;
-        count+=reserve.Remove(250000-count,out added);
+        count+=reserve.Remove(DeliveryBuildings.BufferTarget-count,out added);
         inc+=added;
       }
     }
@@ -454,7 +454,7 @@ internal sealed class DeliveryService
           // Items are accepted only for this inventory's own item and only while a slot holds it;
           // otherwise 0 is returned and nothing is stored.
           if(itemId!=_itemId||!station.storage.Any(slot=>slot.itemId==itemId))return 0;
-          // Deposits go to the reserve, and Sync then refills the slot up to the 250000 level.
+          // Deposits go to the reserve, and Sync then refills the slot up to BufferTarget.
           _platform.Stock(itemId).Add(count,inc);
           _owner.Sync(_platform,_factory);
           return count;
