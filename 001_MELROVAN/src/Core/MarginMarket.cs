@@ -113,7 +113,7 @@ namespace MELROVAN.Core {
       if(percentage < 1 || percentage > 100 || !IsAllowedLeverage(leverage)) throw new InvalidOperationException("仓位比例或杠杆无效。");
       decimal available = _state.Balance / 100m * percentage;
       // available就是全部支出预算（保证金+开仓费）；保证金本身仍按一百万分之一币向下取整。
-      decimal margin = Math.Floor(available / (1m + leverage * _feeRate) * 1000000m) / 1000000m;
+      decimal margin = Math.Floor(available / (1m + leverage * _feeRate) * Scale) / Scale;
       if(margin <= 0m) return 0m;
       // 开仓费向上取整可能让总支出略超预算，此时扣回最后一个百万分之一币。
       if(OpenCost(margin, leverage) > available) margin -= 0.000001m;
@@ -261,7 +261,7 @@ namespace MELROVAN.Core {
         if(ReadFlag(reader)) {
           position = new MarginPosition { Side = (PositionSide)reader.ReadInt32(), Margin = reader.ReadDecimal(), Leverage = reader.ReadInt32(), EntryPrice = reader.ReadDecimal(), OpenTick = reader.ReadInt64() };
           // v1 没有记录开仓费，按存档费率推算。
-          position.OpeningFee = version >= 2 ? reader.ReadDecimal() : decimal.Ceiling(position.Margin * position.Leverage * rate * 1000000m) / 1000000m;
+          position.OpeningFee = version >= 2 ? reader.ReadDecimal() : decimal.Ceiling(position.Margin * position.Leverage * rate * Scale) / Scale;
           // 拒绝非法保证金或杠杆。
           ValidateOrder(position.Margin, position.Leverage);
           if((position.Side != PositionSide.Long && position.Side != PositionSide.Short) || position.EntryPrice <= 0m || position.OpenTick < 0L || position.OpeningFee < 0m || position.OpeningFee > fees) throw new InvalidDataException("仓位数据无效。");
@@ -302,7 +302,7 @@ namespace MELROVAN.Core {
       result.Log("旧现货账户已迁移：" + Money(balance) + " 铜余额；原行情保留。");
       return result;
     }
-    private decimal Fee(decimal notional) { return decimal.Ceiling(notional * _feeRate * 1000000m) / 1000000m; }
+    private decimal Fee(decimal notional) { return decimal.Ceiling(notional * _feeRate * Scale) / Scale; }
     /// <summary>
     /// A product that is zero or negative with a positive margin can only come from overflow or
     /// underflow, so it is reported as overflow.

@@ -38,7 +38,7 @@ public sealed class SpotMarket
     private readonly IReadOnlyList<PricePoint> _historyView;
     private readonly IReadOnlyList<string> _logView;
     private readonly decimal _feeRate;
-    private long _quoteIntervalTicks = 300L;
+    private long _quoteIntervalTicks = QuoteIntervalTicks;
 
     /// <summary>
     /// The interval can only shrink below 300 ticks. If a full new interval has already passed, a

@@ -50,7 +50,7 @@ namespace MELROVAN.DeliveryBootstrap {
                     for(int i=0;i<output.Length;i++) output[i]=new Color32(245,245,245,0);
                     int destinationX=(outputSide-width)/2,destinationY=(outputSide-height)/2;
                     for(int y=0;y<height;y++) Array.Copy(pixels,(top+minY+y)*atlas.width+left+minX,output,(destinationY+y)*outputSide+destinationX,width);
-                    var texture=new Texture2D(80,80,TextureFormat.RGBA32,false); texture.name="MELROVAN.TechIcon."+index; texture.filterMode=FilterMode.Bilinear; texture.wrapMode=TextureWrapMode.Clamp; texture.hideFlags=HideFlags.HideAndDontSave; textures[index]=texture;
+                    var texture=new Texture2D(NativeIconSize,NativeIconSize,TextureFormat.RGBA32,false); texture.name="MELROVAN.TechIcon."+index; texture.filterMode=FilterMode.Bilinear; texture.wrapMode=TextureWrapMode.Clamp; texture.hideFlags=HideFlags.HideAndDontSave; textures[index]=texture;
                     texture.SetPixels32(ResizeMask(output,outputSide)); texture.Apply(false,false);
                     generated[index]=Sprite.Create(texture,new Rect(0,0,NativeIconSize,NativeIconSize),new Vector2(.5f,.5f),100f); generated[index].name="MELROVAN.TechIcon."+index; generated[index].hideFlags=HideFlags.HideAndDontSave;
                 }
@@ -66,11 +66,11 @@ namespace MELROVAN.DeliveryBootstrap {
         private static Color32[] ResizeMask(Color32[] source,int side) {
             // Area-averaging downscale: each output pixel sums the source alpha weighted by its
             // overlap with the source pixels, then divides by the covered area, scale squared.
-            var result=new Color32[80*80]; double scale=(double)side/NativeIconSize,denominator=scale*scale;
+            var result=new Color32[NativeIconSize*NativeIconSize]; double scale=(double)side/NativeIconSize,denominator=scale*scale;
             for(int y=0;y<NativeIconSize;y++) { double top=y*scale,bottom=(y+1)*scale; int firstRow=(int)Math.Floor(top),lastRow=Math.Min(side,(int)Math.Ceiling(bottom));
                 for(int x=0;x<NativeIconSize;x++) { double left=x*scale,right=(x+1)*scale; int firstColumn=(int)Math.Floor(left),lastColumn=Math.Min(side,(int)Math.Ceiling(right)); double coverage=0;
                     for(int sy=firstRow;sy<lastRow;sy++) { double overlapY=Math.Min(bottom,sy+1)-Math.Max(top,sy); for(int sx=firstColumn;sx<lastColumn;sx++) { double overlapX=Math.Min(right,sx+1)-Math.Max(left,sx); coverage+=source[sy*side+sx].a*overlapX*overlapY; } }
-                    result[y*80+x]=new Color32(245,245,245,(byte)Math.Max(0,Math.Min(255,Math.Round(coverage/denominator))));
+                    result[y*NativeIconSize+x]=new Color32(245,245,245,(byte)Math.Max(0,Math.Min(255,Math.Round(coverage/denominator))));
                 }
             }
             return result;
