@@ -53,9 +53,9 @@ namespace MELROVAN.DeliveryBootstrap
                     .Concat(LDB.items.dataArray.Select(item => item.GridIndex)));
             foreach (var definition in DeliveryRecipes.Definitions)
             {
-                int anchor = definition.ItemId;
-                if (LDB.items.Select(anchor) != null || LDB.recipes.Select(anchor) != null)
-                    throw new InvalidOperationException("MELROVAN delivery prototype ID conflict: " + anchor);
+                int itemId = definition.ItemId;
+                if (LDB.items.Select(itemId) != null || LDB.recipes.Select(itemId) != null)
+                    throw new InvalidOperationException("MELROVAN delivery prototype ID conflict: " + itemId);
 
                 // The base station must already exist. Calling FindPreTech first fills preTech
                 // before it is copied.
@@ -64,7 +64,7 @@ namespace MELROVAN.DeliveryBootstrap
                 // A shallow clone shares reference fields with the base, so prefabDesc and the
                 // recipe lists are replaced below to avoid changing the original station.
                 var item = Clone(source);
-                item.ID = anchor;
+                item.ID = itemId;
                 item.Name = item.name = definition.Name;
                 item.Description = item.description = definition.Description;
                 int grid = DeliveryRecipes.AllocateGrid(occupied);
@@ -80,10 +80,10 @@ namespace MELROVAN.DeliveryBootstrap
                 // table's only recipe source; product count remains one by construction
                 var recipe = new RecipeProto
                 {
-                    ID = anchor, Name = definition.Name, name = definition.Name, Description = definition.Description,
+                    ID = itemId, Name = definition.Name, name = definition.Name, Description = definition.Description,
                     Type = ERecipeType.Assemble, Handcraft = definition.Handcraft, Explicit = false,
                     TimeSpend = definition.TimeSpend, Items = new[] { definition.BaseItemId },
-                    ItemCounts = new[] { definition.InputCount }, Results = new[] { anchor },
+                    ItemCounts = new[] { definition.InputCount }, Results = new[] { itemId },
                     ResultCounts = new[] { 1 }, GridIndex = grid, IconPath = source.IconPath,
                     preTech = source.preTech
                 };
@@ -100,15 +100,15 @@ namespace MELROVAN.DeliveryBootstrap
                 LDBTool.PostAddProto(item); LDBTool.PostAddProto(recipe);
                 if (item.GridIndex <= 0) item.GridIndex = grid;
                 if (recipe.GridIndex <= 0) recipe.GridIndex = grid;
-                if (item.ID != anchor || recipe.ID != anchor)
+                if (item.ID != itemId || recipe.ID != itemId)
                     throw new InvalidOperationException("MELROVAN delivery IDs must remain stable in LDBTool configuration.");
                 // Ownership is marked on the exact instances added, so the later hooks act only on
                 // these objects.
-                PrototypeOwnership.Mark("item", anchor, item);
-                PrototypeOwnership.Mark("recipe", anchor, recipe);
+                PrototypeOwnership.Mark("item", itemId, item);
+                PrototypeOwnership.Mark("recipe", itemId, recipe);
                 // the base item's technology also unlocks the new recipe
                 if (source.preTech != null)
-                    source.preTech.UnlockRecipes = source.preTech.UnlockRecipes.Concat(new[] { anchor }).Distinct().ToArray();
+                    source.preTech.UnlockRecipes = source.preTech.UnlockRecipes.Concat(new[] { itemId }).Distinct().ToArray();
             }
             Logger.LogInfo("Registered two assembler-only MELROVAN delivery towers.");
             _registered = true;

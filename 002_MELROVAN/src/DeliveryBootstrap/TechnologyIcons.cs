@@ -79,6 +79,6 @@ namespace MELROVAN.DeliveryBootstrap {
         /// Rank 0 is for non-upgrade entries. Exchange tiers use their own number, and other
         /// upgrades use 5 plus their level.
         /// </summary>
-        internal static void Apply(TechProto tech) { if(_sprites==null) return; var definition=MELROVAN.Core.TradeResearch.Find(tech.ID); if(definition==null) return; int tier=!definition.Upgrade?0:(definition.ExchangeTier>0?definition.ExchangeTier:5+definition.Level); if(tier<0||tier>=_sprites.Length) throw new InvalidDataException("Technology icon rank is out of range."); IconField.SetValue(tech,_sprites[tier]); }
+        internal static void Apply(TechProto tech) { if(_sprites==null) return; var definition=MELROVAN.Core.TradeResearch.Find(tech.ID); if(definition==null) return; int rank=!definition.Upgrade?0:(definition.ExchangeTier>0?definition.ExchangeTier:5+definition.Level); if(rank<0||rank>=_sprites.Length) throw new InvalidDataException("Technology icon rank is out of range."); IconField.SetValue(tech,_sprites[rank]); }
     }
 }

@@ -12,7 +12,7 @@ namespace MELROVAN.DeliveryBootstrap {
             TechProto battlefield=LDB.techs.Select(1826)??throw new InvalidOperationException("Cannot locate battlefield analysis technology.");
             // All non-upgrade entries share one spot, 4 units left of technology 1826.
             var battlefieldPosition=new Vector2(battlefield.Position.x-4f,battlefield.Position.y);
-            const float exchangeStart=9f;int standardIndex=0,upgradeIndex=0;
+            const float exchangeStart=9f;int exchangeIndex=0,feeIndex=0;
             foreach(var data in MELROVAN.Core.TradeResearch.Definitions) {
                 // IDs are fixed, so an existing prototype with the same ID is an error, not
                 // something to skip.
@@ -27,7 +27,7 @@ namespace MELROVAN.DeliveryBootstrap {
                     PreTechsImplicit=data.ImplicitPrevious?new[]{data.Previous}:Array.Empty<int>(),
                     PreItem=Array.Empty<int>(),UnlockRecipes=Array.Empty<int>(),UnlockFunctions=Array.Empty<int>(),UnlockValues=Array.Empty<double>(),
                     AddItems=Array.Empty<int>(),AddItemCounts=Array.Empty<int>(),PropertyOverrideItems=Array.Empty<int>(),PropertyItemCounts=Array.Empty<int>(),
-                    Position=!data.Upgrade?battlefieldPosition:(data.ExchangeTier>0?new Vector2(exchangeStart+(standardIndex++)*4,belt):new Vector2(exchangeStart+(upgradeIndex++)*4,belt-4))
+                    Position=!data.Upgrade?battlefieldPosition:(data.ExchangeTier>0?new Vector2(exchangeStart+(exchangeIndex++)*4,belt):new Vector2(exchangeStart+(feeIndex++)*4,belt-4))
                 };
                 LDBTool.PostAddProto(technology);
                 // PostAddProto must keep the given ID, because other code and saves look these up
