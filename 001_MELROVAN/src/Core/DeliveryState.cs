@@ -99,11 +99,11 @@ namespace MELROVAN.Core
         {
             if (!CanAssign(platform, slot, itemId))
                 throw new InvalidOperationException("该物品已在其它交付槽位中设置。");
-            var oldKey = platform.Token + ":" + slot.ToString();
+            var slotKey = platform.Token + ":" + slot.ToString();
             DeliveryBinding oldBinding;
-            if (_slots.TryGetValue(oldKey, out oldBinding))
+            if (_slots.TryGetValue(slotKey, out oldBinding))
             {
-                _slots.Remove(oldKey);
+                _slots.Remove(slotKey);
                 if (oldBinding.ItemId == WarperItemId)
                     _warpers.Remove(oldBinding);
                 else
@@ -112,7 +112,7 @@ namespace MELROVAN.Core
             // Assigning 0 only clears the slot; no binding is stored for it.
             if (itemId == 0) return;
             var binding = new DeliveryBinding(platform, slot, itemId);
-            _slots.Add(oldKey, binding);
+            _slots.Add(slotKey, binding);
             if (itemId == WarperItemId)
             {
                 _warpers.Add(binding);

@@ -70,12 +70,12 @@ namespace MELROVAN.Core {
         decimal high = _position.EntryPrice * (2m / (1m - _feeRate));
         // For a long, a probe that liquidates means the liquidation price is at or above it, so
         // the lower bound moves up. For a short the comparison flips.
-        bool shortMovesUp = _position.Side == PositionSide.Long;
+        bool isLong = _position.Side == PositionSide.Long;
         // The loop stops after 96 halvings or once the bracket is narrower than 1e-10, whichever
         // comes first.
         for(int i = 0; i < 96 && high - low > 1e-10m; i++) {
           decimal probe = low + (high - low) / 2m;
-          if(WouldLiquidate(probe) == shortMovesUp) low = probe; else high = probe;
+          if(WouldLiquidate(probe) == isLong) low = probe; else high = probe;
         }
         _liquidationPrice = low + (high - low) / 2m;
         return _liquidationPrice;
@@ -233,10 +233,10 @@ namespace MELROVAN.Core {
       return new PositionSettlement { ItemId = _state.ItemId, Liquidated = liquidation, Side = _position.Side, Leverage = _position.Leverage, Margin = _position.Margin, NetPnL = net - openingFee, Fees = checked(openingFee + paidFee), Returned = returned, EntryPrice = _position.EntryPrice, ExitPrice = _position.Side == PositionSide.Long ? Bid : Ask, OpenTick = _position.OpenTick, CloseTick = _feed.State.LastGameTick };
     }
     private string Settle(bool liquidation) {
-      PositionSettlement s = QuoteSettlement(liquidation, out decimal paidFee);
+      PositionSettlement settlement = QuoteSettlement(liquidation, out decimal paidFee);
       // RealizedPnL is credited only with returned minus margin, because the opening fee was
       // deducted at open.
-      _state.Balance += s.Returned; _state.RealizedPnL += s.Returned - s.Margin; _state.FeesPaid += paidFee; _position = null; LastSettlement = s; Observe(AchievementEvent.Settled); return Log((liquidation ? "爆仓结算" : "已平仓") + " " + Signed(s.NetPnL) + "  收益率 " + MoneyDisplay.Percent(s.ReturnRatio)); }
+      _state.Balance += settlement.Returned; _state.RealizedPnL += settlement.Returned - settlement.Margin; _state.FeesPaid += paidFee; _position = null; LastSettlement = settlement; Observe(AchievementEvent.Settled); return Log((liquidation ? "爆仓结算" : "已平仓") + " " + Signed(settlement.NetPnL) + "  收益率 " + MoneyDisplay.Percent(settlement.ReturnRatio)); }
 
     public void Export(BinaryWriter writer) {
       if(writer == null) throw new ArgumentNullException("writer");

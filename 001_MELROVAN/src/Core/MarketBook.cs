@@ -199,10 +199,10 @@ public sealed class MarketBook
             if (!((version == 1 && count == 3) || (version == 2 && count == MarketCatalog.ItemIds.Count)
                 || ((version == 3 || version == 4) && count >= MarketCatalog.ItemIds.Count && count <= MaxMarkets)))
                 throw new InvalidDataException("市场账户版本或数量无效。");
-            var imported2 = new MarketBook(true);
+            var book = new MarketBook(true);
             // From version 3 the save lists every market with its own enable state, so the default
             // book is emptied. Older versions overlay the saved markets onto the defaults.
-            if (version >= 3) { imported2._markets.Clear(); imported2._running.Clear(); imported2._enabled.Clear(); imported2._byId.Clear(); imported2._inactiveBytes.Clear(); }
+            if (version >= 3) { book._markets.Clear(); book._running.Clear(); book._enabled.Clear(); book._byId.Clear(); book._inactiveBytes.Clear(); }
             var seen = new HashSet<int>();
             for (int i = 0; i < count; i++)
             {
@@ -226,9 +226,9 @@ public sealed class MarketBook
                     // matches the rule in SetResourceEnabled.
                     if (!enabled && (!MarketCatalog.IsSelectable(itemId) || market.Position != null))
                         throw new InvalidDataException("建筑币或持仓账户不能停用。");
-                    imported2.Add(market, enabled);
+                    book.Add(market, enabled);
                 }
-                else imported2.ReplaceLegacy(market);
+                else book.ReplaceLegacy(market);
             }
             // Versions 3 and up must still contain every catalog market, because the book is
             // rebuilt only from the saved entries.
@@ -237,12 +237,12 @@ public sealed class MarketBook
             {
                 byte intro = reader.ReadByte();
                 if (intro > 1) throw new InvalidDataException("交易介绍状态无效。");
-                imported2.IntroductionSeen = intro == 1;
+                book.IntroductionSeen = intro == 1;
             }
             // The book rate is taken from the building coin market, which every import path
             // contains.
-            imported2._feeRate = imported2.Get(MarketCatalog.BuildingCoin).FeeRate;
-            return imported2;
+            book._feeRate = book.Get(MarketCatalog.BuildingCoin).FeeRate;
+            return book;
         }
         catch (InvalidDataException) { throw; }
         catch (Exception exception) when (exception is EndOfStreamException or ArgumentException or OverflowException)

@@ -25,14 +25,14 @@ internal static class BuildingExchangeCatalog
         // Lazily built cache; while item data is not yet loaded the empty list is returned and the
         // build is tried again on the next call.
         if (Offers.Count > 0 || LDB.items == null) return Offers;
-        var tech = new TechnologyTier(id =>
+        var tiers = new TechnologyTier(id =>
         {
-            var item = LDB.techs.Select(id);
-            return item == null ? null : new TechnologyRequirements
+            var tech = LDB.techs.Select(id);
+            return tech == null ? null : new TechnologyRequirements
             {
-                Items = item.Items,
-                Prerequisites = (item.PreTechs ?? new int[0])
-                    .Concat(item.PreTechsImplicit ?? new int[0]).ToArray()
+                Items = tech.Items,
+                Prerequisites = (tech.PreTechs ?? new int[0])
+                    .Concat(tech.PreTechsImplicit ?? new int[0]).ToArray()
             };
         });
         foreach (var item in LDB.items.dataArray)
@@ -53,7 +53,7 @@ internal static class BuildingExchangeCatalog
                 UnitValue = buildingValue,
                 Tier = item.ID == 2902
                     ? 4
-                    : tech.Resolve(item.preTech == null
+                    : tiers.Resolve(item.preTech == null
                         ? item.PreTechOverride : item.preTech.ID)
             });
         }

@@ -109,15 +109,15 @@ internal static class DeliveryStationDisplayPatch
         var store = __instance.station.storage[index];
         DeliveryStock stock;
         // BigInteger so the slot count plus reserved stock cannot overflow int.
-        var buffer = new BigInteger(store.count);
+        var count = new BigInteger(store.count);
         var bound = service.SlotBound(platform, index, store.itemId);
         // Only the first slot holding an item shows the reserve; later duplicates show their own
         // count alone.
         for (var i = 0; i < index; i++)
             if (__instance.station.storage[i].itemId == store.itemId) bound = false;
         if (bound && platform.Reserve.TryGetValue(store.itemId, out stock))
-            buffer += stock.Count;
-        __instance.countValueText.text = buffer.ToString("N0");
+            count += stock.Count;
+        __instance.countValueText.text = count.ToString("N0");
         // Uses SlotBound without the duplicate check, so a bound slot shows ∞ and any other shows
         // the duplicate-setting label.
         __instance.maxValueText.text = service.SlotBound(platform, index,

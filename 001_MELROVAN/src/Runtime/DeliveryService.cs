@@ -178,12 +178,12 @@ internal sealed class DeliveryService
           {
             for(int index=0;index<station.storage.Length;index++)
             {
-              int identifier=station.storage[index].itemId;
-              if(identifier>0)
+              int itemId=station.storage[index].itemId;
+              if(itemId>0)
               {
                 // A duplicate slot that is empty is reset; one that still holds items is frozen at
                 // capacity 0 with logistics off, keeping its items in place.
-                if(State.CanAssign(platform,index,identifier))State.Assign(platform,index,identifier);
+                if(State.CanAssign(platform,index,itemId))State.Assign(platform,index,itemId);
                 else if(station.storage[index].count==0)
                   factory.transport.SetStationStorage(station.id,index,0,
                     DeliveryBuildings.NativeBuffer,ELogisticStorage.None,ELogisticStorage.None,GameMain.mainPlayer);

@@ -33,11 +33,11 @@ namespace MELROVAN.Runtime {
             ValidateQuantity(requested);
             var player = GameMain.mainPlayer;
             if (player == null || player.package == null) throw new InvalidOperationException("背包尚未准备好。");
-            int tankedItems;
-            // Sprayed copies are reported through tankedItems; they are refused rather than
+            int inc;
+            // Sprayed copies are reported through inc; they are refused rather than
             // silently mixed into the deposit.
-            if (player.package.GetItemCount(market.State.ItemId, out tankedItems) < requested) throw new InvalidOperationException("背包物品不足。");
-            if (tankedItems > 0) throw new InvalidOperationException("请先移出背包中已喷涂的同类物品。");
+            if (player.package.GetItemCount(market.State.ItemId, out inc) < requested) throw new InvalidOperationException("背包物品不足。");
+            if (inc > 0) throw new InvalidOperationException("请先移出背包中已喷涂的同类物品。");
 
             // Overflow is probed before any item leaves the package, so a failing add never loses
             // items.
@@ -63,15 +63,15 @@ namespace MELROVAN.Runtime {
             if (market.State.Balance < requested) throw new InvalidOperationException("可用余额不足。");
             if (checked(market.State.TotalWithdrawn + requested) < 0) throw new OverflowException();
             int discarded;
-            // A partial add is allowed; inc may be smaller than requested when the package fills
+            // A partial add is allowed; added may be smaller than requested when the package fills
             // up.
-            int inc = player.package.AddItemStacked(market.State.ItemId, requested, 0, out discarded);
-            if (inc <= 0) throw new InvalidOperationException("背包已满。");
+            int added = player.package.AddItemStacked(market.State.ItemId, requested, 0, out discarded);
+            if (added <= 0) throw new InvalidOperationException("背包已满。");
             // The account is debited before the notification so the UI never shows items that the
             // account still holds.
-            market.Withdraw(inc);
-            player.NotifyPackageAddItem(market.State.ItemId, inc, 0);
-            return inc == requested ? "已提取 " + inc + " " + market.Unit + "。" : "背包容量不足，已提取 " + inc + " " + market.Unit + "。";
+            market.Withdraw(added);
+            player.NotifyPackageAddItem(market.State.ItemId, added, 0);
+            return added == requested ? "已提取 " + added + " " + market.Unit + "。" : "背包容量不足，已提取 " + added + " " + market.Unit + "。";
         }
         /// <summary>
         /// Cost is validated for the full quantity first, then recomputed and settled for the count
@@ -106,9 +106,9 @@ namespace MELROVAN.Runtime {
             wallet.ValidateExchange(cost, Core.BuildingExchangeRules.Fee(cost, feeRate), false);
             var player = GameMain.mainPlayer;
             if (player == null || player.package == null) throw new InvalidOperationException("背包尚未准备好。");
-            int tankedItems;
-            if (player.package.GetItemCount(itemId, out tankedItems) < quantity) throw new InvalidOperationException("背包物品不足。");
-            if (tankedItems > 0) throw new InvalidOperationException("请先移出背包中已喷涂的同类物品。");
+            int inc;
+            if (player.package.GetItemCount(itemId, out inc) < quantity) throw new InvalidOperationException("背包物品不足。");
+            if (inc > 0) throw new InvalidOperationException("请先移出背包中已喷涂的同类物品。");
             int discarded;
             int removed = player.package.TakeItem(itemId, quantity, out discarded);
             if (removed <= 0) throw new InvalidOperationException("背包未移出物品。");

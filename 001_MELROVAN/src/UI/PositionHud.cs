@@ -178,8 +178,8 @@ namespace MELROVAN.UI
                 float y = 32 + i * 34;
                 ((RectTransform)row.Icon.transform).anchoredPosition = new Vector2(6, -(y + 4));
                 ((RectTransform)row.Marker.transform).anchoredPosition = new Vector2(6, -(y + 4));
-                var r = (RectTransform)row.PnL.transform; r.anchoredPosition = new Vector2(34, -y); r.sizeDelta = new Vector2(width - 94, 17);
-                var r2 = (RectTransform)row.Return.transform; r2.anchoredPosition = new Vector2(34, -(y + 17)); r2.sizeDelta = new Vector2(width - 94, 14);
+                var pnlRect = (RectTransform)row.PnL.transform; pnlRect.anchoredPosition = new Vector2(34, -y); pnlRect.sizeDelta = new Vector2(width - 94, 17);
+                var returnRect = (RectTransform)row.Return.transform; returnRect.anchoredPosition = new Vector2(34, -(y + 17)); returnRect.sizeDelta = new Vector2(width - 94, 14);
                 ((RectTransform)row.Close.transform).anchoredPosition = new Vector2(width - 54, -(y + 4));
                 // Close buttons only work while the snapshot is Ready.
                 row.Close.interactable = state.Ready;
