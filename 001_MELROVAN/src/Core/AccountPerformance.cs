@@ -9,14 +9,14 @@ namespace MELROVAN.Core {
         }
         // No ratio is reported when no positive margin was committed.
         public static decimal? UnrealizedReturnRatio(decimal unrealizedPnL, decimal margin) {
-            return margin > 0 ? (decimal?)(unrealizedPnL / margin) : null;
+            return margin > 0 ? unrealizedPnL / margin : null;
         }
         // Realized P&L relative to net deposited capital; no ratio without a
         // positive net commitment.
         public static decimal? ReturnRatio(decimal realizedPnL, long deposited, long withdrawn) {
             // Example: 1000 deposited, 400 withdrawn and 60 realized gives 60 / 600 = 0.1.
-            decimal commitment = (decimal)deposited - (decimal)withdrawn;
-            return commitment > 0 ? (decimal?)(realizedPnL / commitment) : null;
+            decimal commitment = (decimal)deposited - withdrawn;
+            return commitment > 0 ? realizedPnL / commitment : null;
         }
     }
 }

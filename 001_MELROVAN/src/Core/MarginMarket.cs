@@ -164,9 +164,9 @@ namespace MELROVAN.Core {
       if(balance < 0m) throw new InvalidOperationException("可用建筑币不足。");
       // These discarded sums exist only so that checked arithmetic throws now instead of during
       // settlement.
-      if(!purchase) checked { long unused = _state.TotalDeposited + gross; }
-      else checked { long unused = _state.TotalWithdrawn + gross; }
-      decimal unusedRealized = _state.RealizedPnL - fee, unusedFees = _state.FeesPaid + fee;
+      if(!purchase) _ = checked(_state.TotalDeposited + gross);
+      else _ = checked(_state.TotalWithdrawn + gross);
+      _ = _state.RealizedPnL - fee; _ = _state.FeesPaid + fee;
     }
     public string SettleExchange(long gross, decimal fee, bool purchase) {
       ValidateExchange(gross, fee, purchase);

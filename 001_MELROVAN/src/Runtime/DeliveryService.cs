@@ -239,10 +239,10 @@ internal sealed class DeliveryService
             for(int i=0;i<station.storage.Length;i++){
               StationStore slot=station.storage[i];
               if(slot.itemId>0&&slot.count>0)
-                platform.Stock(slot.itemId).Add((System.Numerics.BigInteger)slot.count,(System.Numerics.BigInteger)slot.inc);
+                platform.Stock(slot.itemId).Add(slot.count,slot.inc);
               station.storage[i].count=station.storage[i].inc=0;
             }
-          _stations.TryRemove(station,out DeliveryPlatform mapped);
+          _stations.TryRemove(station,out _);
         }
         Retire(platform);
       }

@@ -65,7 +65,7 @@ internal sealed class MarketSnapshot
   /// Null when there is no position, so the UI can leave the field blank.
   /// </summary>
   public long? HeldCandles{get{return HasPosition?AccountPerformance.HeldCandles(PositionOpenTick,CurrentTick)
-    :(long?)null;}}
+    :null;}}
   public decimal LiquidationPrice;
   public IReadOnlyList<MarketCandle> Candles=Array.Empty<MarketCandle>();
   public string[] RecentEvents=Array.Empty<string>();

@@ -94,7 +94,7 @@ namespace MELROVAN.Runtime {
             wallet.SettleExchange(finalCost, finalFee, true);
             wallet.NotifyBuildingPurchase(itemId, added);
             player.NotifyPackageAddItem(itemId, added, 0);
-            return "已兑换 " + added + " 件物品，使用 " + ((decimal)finalCost + finalFee).ToString("0.00") + " 建筑币。";
+            return "已兑换 " + added + " 件物品，使用 " + (finalCost + finalFee).ToString("0.00") + " 建筑币。";
         }
         /// <summary>
         /// Selling credits cost minus fee for the removed count; the fee is subtracted here, added
@@ -115,7 +115,7 @@ namespace MELROVAN.Runtime {
             var finalCost = Core.BuildingExchangeRules.Cost(unitValue, removed);
             var finalFee = Core.BuildingExchangeRules.Fee(finalCost, feeRate);
             wallet.SettleExchange(finalCost, finalFee, false);
-            return "已换得 " + ((decimal)finalCost - finalFee).ToString("0.00") + " 建筑币。";
+            return "已换得 " + (finalCost - finalFee).ToString("0.00") + " 建筑币。";
         }
         /// <summary>
         /// Shared by sand deposit and withdrawal because sand bypasses the package and is set
