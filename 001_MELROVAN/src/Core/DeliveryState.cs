@@ -29,7 +29,7 @@ namespace MELROVAN.Core
 
     public sealed class DeliveryState
     {
-        private const int WarperItemId = 1210;
+        private const int WarperItemId = DeliveryBuildings.Warper;
 
         private const int SlotCount = 32;
 

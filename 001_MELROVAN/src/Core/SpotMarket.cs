@@ -11,7 +11,7 @@ namespace MELROVAN.Core;
 /// </summary>
 public sealed class SpotMarket
 {
-    public const int DefaultItemId = 1002;
+    public const int DefaultItemId = MarketCatalog.Copper;
     // Quotes evolve independently from player trading and follow game time.
     public const long QuoteIntervalTicks = 300L;
     public const int HistoryLimit = 120;
