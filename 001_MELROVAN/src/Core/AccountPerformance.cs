@@ -5,7 +5,7 @@ namespace MELROVAN.Core {
         public static long HeldCandles(long openTick, long currentTick) {
             // Candles are 60 ticks. Example: opened at 100, now 250, gives 150 / 60 = 2 candles. A
             // negative open tick gives 0.
-            return openTick >= 0 && currentTick > openTick ? (currentTick - openTick) / 60 : 0;
+            return openTick >= 0 && currentTick > openTick ? (currentTick - openTick) / MarketCandles.IntervalTicks : 0;
         }
         // No ratio is reported when no positive margin was committed.
         public static decimal? UnrealizedReturnRatio(decimal unrealizedPnL, decimal margin) {

@@ -31,7 +31,7 @@ public static class MarketCandles
             long gap = previous == null ? 0 : price.GameTick - previous.GameTick;
             // The previous close is used as the open only when the gap is one regular interval (60
             // or 300 ticks). After a resync gap the candle opens flat at its own price.
-            decimal open = previous != null && (gap == IntervalTicks || gap == 300)
+            decimal open = previous != null && (gap == IntervalTicks || gap == SpotMarket.QuoteIntervalTicks)
                 ? previous.MidPrice : price.MidPrice;
             candles.Add(new MarketCandle
             {
