@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MELROVAN.Core;
-using HarmonyLib;
-using Object = UnityEngine.Object;
 
 namespace MELROVAN.Runtime;
 
